@@ -1,16 +1,7 @@
 using System.Collections.Generic;
 
 using Agilent.Apa.MfgTools.MfgUtils;
-using Agilent.Apa.MfgTools.MfgUtils.Exceptions;
-using Agilent.Apa.Math;
-using Agilent.Etms.DutDrivers.SS.DAS;
-using Agilent.Etms.DutDrivers.Standalone;
-using Agilent.Etms.DutDrivers.Standalone.SS;
-using Agilent.Etms.Drivers.Interfaces.SS;
 using Agilent.Etms.Drivers.Interfaces;
-using Agilent.Etms.Drivers.Standalone;
-using Agilent.Etms.Drivers.Standalone.SS;
-using Agilent.Etms.MeasurementDrivers.SS.Interfaces;
 
 namespace Agilent.Etms.DutDrivers.SS.Standalone
 {

@@ -1230,6 +1230,14 @@ namespace Agilent.Etms.DutDrivers.SS
         }
 
         /// <summary>
+        /// Routes the ABUS to the power supply's analog common.
+        /// </summary>
+        public override void AbusZeroNode()
+        {
+            this.WriteDevice(string.Format("diag:bloc:abus \"{0}\";", TBirdUtilities.PsiAcom));
+        }
+
+        /// <summary>
         /// Applies the given state, removing each entry as it is processed.
         /// </summary>
         public override void ApplyDutState(Dictionary<string, string> dutState)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Agilent.Apa.MfgTools.MfgUtils;
-using Agilent.Etms.DutDrivers.Standalone;
 using Agilent.Etms.DutDrivers.SS;
 using Agilent.Etms.Drivers;
 using Agilent.Etms.Drivers.Interfaces;
@@ -82,6 +81,11 @@ namespace Agilent.Etms.DutDrivers.SS
                 WriteDevice("DIAGnostic:BLOCk:ATTenuation:TRIP?");
                 return Convert.ToDouble(ReadDevice(), CultureInfo.InvariantCulture);
             }
+        }
+
+        public override double Vernier_dBm(string vernier, Dictionary<string, string> instrumentState, double frequency)
+        {
+            return Vernier_dBm(vernier);
         }
 
         public override double Vernier_dBm(string vernier)
@@ -317,6 +321,16 @@ namespace Agilent.Etms.DutDrivers.SS
             }
         }
         #endregion Methods: IInfo interface
+
+        public override void IQModulatorBiasOn()
+        {
+            WriteDevice("DIAG:POW:ALC:SEARCH:BIAS ON");
+        }
+
+        public override void AbusZeroNode()
+        {
+            WriteDevice(string.Format("diag:bloc:abus \"{0}\";", "RF: REF_GND"));
+        }
 
         private double AlcMin_dBm
         {

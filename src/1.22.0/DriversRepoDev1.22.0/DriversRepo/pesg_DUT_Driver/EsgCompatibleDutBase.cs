@@ -4,11 +4,10 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 
-using Agilent.Apa.MfgTools;
+using MfgUtils = Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Etms.Drivers;
 using Agilent.Etms.Drivers.Interfaces;
-using Agilent.Etms.MeasurementDrivers.SS.Interfaces;
 
 namespace Agilent.Etms.DutDrivers.SS {
   public abstract class EsgCompatibleDutBase : DutBase{
@@ -1931,6 +1930,61 @@ namespace Agilent.Etms.DutDrivers.SS {
                     this.mCommonLib.LogInfo(LogVerbosityEnum.ERROR, string.Format("The DC IQ Calibration failed." +
                         Environment.NewLine +
                         "In class: {0} method: {1}", this.GetType().Name, "IqCalDc"));
+                    retVal = false;
+                }
+                else
+                {
+                    this.mCommonLib.LogInfo(LogVerbosityEnum.ERROR, error);
+                }
+            }//end finally
+
+            return retVal;
+        }
+
+        /// <summary>
+        /// Restore the factory cal data and perform the full IQ calibration on it.
+        /// </summary>
+        public virtual bool IQCalFactory()
+        {
+            CalArrayRestore();
+            return IQCalFull();
+        }
+
+        /// <summary>
+        /// Query Instrument for proper status after performing the User IQ Calibration between two frequencies.
+        /// </summary>
+        public virtual bool IQCalUser(double startFrequency, double stopFrequency)
+        {
+            int timeoutInMilliSeconds = 300000; // 5 min Timeout
+            bool retVal = true;
+            string error = "";
+
+            try
+            {
+                WriteDevice("*CLS");
+                this.mCommonLib.LogInfo(LogVerbosityEnum.INFO, "Executing User IQ Calibration ...", timeoutInMilliSeconds);
+                WriteDevice("CAL:IQ:START " + startFrequency);
+                WriteDevice("CAL:IQ:STOP " + stopFrequency);
+                WriteDevice("CAL:IQ:USER");
+                if (!OperationComplete(timeoutInMilliSeconds))
+                {
+                    throw new Exception("User IQ Calibration timed out after 5 minutes!");
+                }
+            }
+            catch (Exception ex)
+            {
+                retVal = false;
+                this.mCommonLib.LogInfo(LogVerbosityEnum.ERROR, ex.Message); ;
+            }//end catch
+            finally
+            {
+                this.mCommonLib.LogInfo(LogVerbosityEnum.INFO, "User IQ Calibration Complete");
+                error = GetError();
+                if (error.Contains("517"))
+                {
+                    this.mCommonLib.LogInfo(LogVerbosityEnum.ERROR, string.Format("The User IQ Calibration failed." +
+                        Environment.NewLine +
+                        "In class: {0} method: {1}", this.GetType().Name, "IqCalUser"));
                     retVal = false;
                 }
                 else

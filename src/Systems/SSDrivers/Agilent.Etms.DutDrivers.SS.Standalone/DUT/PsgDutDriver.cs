@@ -4,9 +4,7 @@ using System.Linq;
 using Agilent.Etms.Drivers.Interfaces;
 using Agilent.Apa.MfgTools.MfgUtils;
 using System.Globalization;
-using Agilent.Apa.Math;
 using Agilent.Etms.Drivers;
-using Agilent.Etms.Drivers.Standalone;
 
 namespace Agilent.Etms.DutDrivers.SS
 {
@@ -112,6 +110,11 @@ namespace Agilent.Etms.DutDrivers.SS
                         "In class: {0} method: {1}", GetType().Name, "SetExternalReferenceInputBandwidth"));
                     break;
             }
+        }
+
+        public override double Vernier_dBm(string vernier, Dictionary<string, string> instrumentState, double frequency)
+        {
+            return Vernier_dBm(vernier);
         }
 
         public override double Vernier_dBm(string vernier)
