@@ -154,6 +154,8 @@ namespace Agilent.Etms.DutDrivers.SS
 					modULe = "RF: ";
 				}
 
+				if (mMidVernierFrequencyIndex_kHz == null) { mMidVernierFrequencyIndex_kHz = CalArrayRead(modULe + "RF CHAIN INDEX"); }
+
 				if (AMStateGet() == true)
 				{
 					if (mAlcAMMidvDelta_dB == null) { mAlcAMMidvDelta_dB = CalArrayRead(modULe + "ALC AM MIDV DELTA"); }
@@ -167,8 +169,6 @@ namespace Agilent.Etms.DutDrivers.SS
 						modifyVer = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAlcDigitalMidvDelta_dB, mMidVernierFrequencyIndex_kHz, true);
 					}
 				}
-
-				if (mMidVernierFrequencyIndex_kHz == null) { mMidVernierFrequencyIndex_kHz = CalArrayRead(modULe + "RF CHAIN INDEX"); }
 
 				if (mAttenTrip_dBm == null)
 				{
