@@ -1,0 +1,30 @@
+# Simulated E4438C ESG vector signal generator: 250 kHz to 6 GHz, high power (UNB) without the step
+# attenuator (506), baseband generator (601, 602), W-CDMA, cdma2000 and TDMA personalities (400, 401, 402).
+# Lines: "set HEADER = value" (what a query answers until the header is written, restored by a preset),
+# "card", "latch", "abus", "cal" (comma-separated values) and "file" (text content), each "kind name = value".
+set *IDN = Agilent Technologies,E4438C,US44140001,C.05.83
+set *OPT = 1E5,400,401,402,506,601,602,UNB
+set FREQ:CENT MAX = 6000000000
+set FREQ:CENT MIN = 250000
+set FREQ = 6000000000
+set POW = -135
+set FREQ:MODE = CW
+set POW:MODE = CW
+set FREQ:SYNT = 1
+set ROSC:SOUR = INT
+set OUTP:MOD:STAT = 1
+set POW:ALC:STAT = 1
+set POW:ALC:BAND:AUTO = 1
+set POW:ALC:BAND = 1000
+set POW:ATT:AUTO = 1
+set DIAG:BLOC:ATT:TRIP = -2.7
+set DM:MOD:ATT:AUTO = 1
+set RAD:ARB:RSC = 100
+set RAD:DMOD:ARB:SCL:RATE = 100000000
+card A9 RF = 1,E4400-60221,US44140155,1705,A
+card A8 OUTPUT = 1,E4400-60407,US44140156,1102,B
+abus RF: REF_GND = 0.0004
+abus RF: ALC_DET = -0.812
+file /vol/flash/iq cal/IQ_FULL.CAL = 0.9981,0.0012,-0.0007
+file /vol/flash/iq cal/IQ_DC.CAL = 0.0021,-0.0015
+file NVWFM:SINE_TEST_WFM = 0,23170,32767,23170,0,-23170,-32767,-23170

@@ -1,0 +1,29 @@
+# Simulated E8267D PSG vector signal generator: 250 kHz to 20 GHz, wideband IQ (016), low band filter (1EH),
+# high flatness (520), baseband generator (602) and AM (UNT). Line kinds as in E4438C.profile.
+set *IDN = Agilent Technologies,E8267D,US47140001,C.06.10
+set *OPT = 016,1EH,520,602,UNT
+set FREQ:CENT MAX = 20000000000
+set FREQ:CENT MIN = 250000
+set FREQ = 20000000000
+set POW = -135
+set FREQ:MODE = CW
+set POW:MODE = CW
+set ROSC:SOUR = INT
+set OUTP:MOD:STAT = 1
+set POW:ALC:STAT = 1
+set POW:ALC:BAND:AUTO = 1
+set POW:ALC:BAND = 1000
+set POW:ATT:AUTO = 1
+set DIAG:BLOC:ATT:TRIP = 5
+set FREQ:LBP = NORM
+set DM:MOD:ATT:EXT:LEV = 0.35
+set RAD:ARB:RSC = 100
+set RAD:DMOD:ARB:SCL:RATE = 100000000
+card PAR SLOT 3 = 1,E8251-60305,US47140300,VR155,A
+card PAR SLOT 1 = 1,E8251-60133,US47140301,VR142,B
+card CPU = 1,E8251-60401,US47140302,VR120,A
+abus CPU: ACOM_ABUS = 0.0002
+abus ALC: DET_ABUS = -1.25
+file /vol/flash/iq cal/IQ_FULL.CAL = 0.9975,0.0018,-0.0011
+file /vol/flash/iq cal/WBIQ_FULL.CAL = 1.0012,-0.0009,0.0004
+file NVWFM:SINE_TEST_WFM = 0,23170,32767,23170,0,-23170,-32767,-23170

@@ -1,0 +1,31 @@
+# Simulated N5182B MXG vector signal generator: 9 kHz to 6 GHz, high output power (1EA), baseband generator
+# (653, 656), AM (UNT) and its RF cal arrays (frequency index in kHz). Line kinds as in E4438C.profile.
+set *IDN = Agilent Technologies,N5182B,MY53050001,B.01.86
+set *OPT = 1EA,653,656,UNT,UNV
+set FREQ:CENT MAX = 6000000000
+set FREQ:CENT MIN = 9000
+set FREQ = 6000000000
+set POW = -144
+set FREQ:MODE = CW
+set POW:MODE = CW
+set ROSC:SOUR = INT
+set OUTP:MOD:STAT = 1
+set POW:ALC:STAT = 1
+set POW:ALC:BAND:AUTO = 1
+set POW:ALC:BAND = 1000
+set POW:ATT:AUTO = 1
+set DIAG:BLOC:ATT:TRIP = -3
+set DM:CORR:OPT = RFO
+set RAD:ARB:RSC = 100
+set RAD:DMOD:ARB:SCL:RATE = 100000000
+card RF = 2,N5180-60078,MY53050101,1,B
+card BB = 3,N5180-60090,MY53050102,1,A
+cal RF: RF CHAIN INDEX = 10000,1000000,3000000,6000000
+cal RF: ALC REF DAC MIDV POWER = 3,4,2.5,1
+cal RF: ALC VMIN = -5,-5.5,-6,-6.5
+cal RF: ALC AM MIDV DELTA = -1,-1.2,-1.5,-2
+cal RF: ALC DIGITAL MIDV DELTA = -3,-3.2,-3.5,-4
+cal BB: IQ GAIN = 1.002,0.998,1.001
+abus RF: REF_GND = 0.0001
+abus RF: ALC_DET = -0.655
+file NVWFM:SINE_TEST_WFM = 0,23170,32767,23170,0,-23170,-32767,-23170
