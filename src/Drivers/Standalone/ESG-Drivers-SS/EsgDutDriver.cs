@@ -482,7 +482,7 @@ namespace Agilent.Etms.DutDrivers.SS
                 case "Wcdma":
                     WriteDevice(":RADio:WCDMa:TGPP:STATe OFF");
                     WriteDevice(":RADio:WCDMa:TGPP:LINk DOWN");
-                    WriteDevice(":RADio:WCDMa:TGPP:DLINk:PCCPCh: STATe OFF");
+                    WriteDevice(":RADio:WCDMa:TGPP:DLINk:PCCPCh:STATe OFF");
                     WriteDevice(":RADio:WCDMa:TGPP:DLINk:CPICh:STATe OFF");
                     WriteDevice(":RADio:WCDMa:TGPP:DLINk:PICh:STATe OFF");
                     WriteDevice(":RADio:WCDMa:TGPP:DLINk:PSCh:STATe OFF");
