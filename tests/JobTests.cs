@@ -448,14 +448,16 @@ namespace Tests
             Assert.False(psg.LowbandDividerState);
             Assert.Equal(0.35, psg.IQExtInputRms);
 
-            psg.IQCirclePoint(3, "IQ MUX", 0, 1.0);
+            psg.IQCirclePoint(7, "IQ MUX", 0, 1.0);
             Assert.Equal(1447, psg.LatchRead("IQM: CAL_I_DAC"));
-            Assert.Equal(1, psg.LatchRead("IQM: CAL_I_POL_SELECT"));
+            Assert.Equal(2, psg.LatchRead("IQM: CAL_I_POL_SELECT"));
             Assert.Equal(1447, psg.LatchRead("IQM: CAL_Q_DAC"));
-            Assert.Equal(2, psg.LatchRead("IQM: CAL_Q_POL_SELECT"));
-            psg.IQCirclePoint(4, "IQ MUX I");
-            Assert.Equal(4095, psg.LatchRead("IQM: CAL_I_DAC"));
+            Assert.Equal(1, psg.LatchRead("IQM: CAL_Q_POL_SELECT"));
+            psg.IQCirclePoint(5, "IQ MUX I");
+            Assert.Equal(2896, psg.LatchRead("IQM: CAL_I_DAC"));
             Assert.Equal(1, psg.LatchRead("IQM: CAL_I_POL_SEL"));
+            Assert.Equal(2896, psg.LatchRead("IQM: CAL_Q_DAC"));
+            Assert.Equal(1, psg.LatchRead("IQM: CAL_Q_POL_SEL"));
 
             psg.DMSource = "Cal";
             Assert.Equal("CAL", psg.QueryDevice(":DM:SOUR?"));
@@ -481,6 +483,7 @@ namespace Tests
             Assert.Equal(0x7D, mxg.LatchRead("RF: ATTEN"));
             mxg.AttenBypassState = true;
             Assert.Equal("1", mxg.QueryDevice("POW:ATT:BYP?"));
+            Assert.True(mxg.AttenBypassState);
             mxg.AttenLevel_dB = 15;
             mxg.AlcSpeedUpState = true;
             mxg.FMCoupling("FM1", "Ext1", "DC");
@@ -489,7 +492,7 @@ namespace Tests
 
             Assert.True(mxg.ChannelCorrState);
             Assert.Equal("EXT", mxg.CorrOpt);
-            Assert.Equal("0", mxg.QueryDevice("POW:ATT:BYP?"));
+            Assert.False(mxg.AttenBypassState);
             Assert.Equal(15, mxg.AttenLevel_dB);
             Assert.False(mxg.IsMicrowaveDut);
             Assert.True(mxg.Armada);
@@ -569,6 +572,9 @@ namespace Tests
             tbird.HardWareConfigSet(2);
             Assert.Equal(2, tbird.HwConfigNumber);
             Assert.Equal(1, tbird.CurrentAttenBand);
+            tbird.HardWareConfigSet(0);
+            Assert.Equal(0, tbird.HwConfigNumber);
+            Assert.Equal(0, tbird.CurrentAttenBand);
         }
 
         [Fact]

@@ -162,6 +162,10 @@ namespace Tests
             Assert.Equal("TRIGger1", tbird.QueryDevice(":LIST:LIST:TRIG:ADV:POIN:SOUR?"));
             Assert.Equal("NEGative", tbird.QueryDevice(":ROUT:TRIG:INP:SLOP?"));
             Assert.Equal("END_SWE", tbird.QueryDevice(":ROUT:TRIG2:OUTP?"));
+
+            tbird.ListSweepConfigure(new List<double> { 3e9 }, null, null, false);
+            Assert.Equal("3000000000", tbird.QueryDevice("LIST:FREQ?"));
+            Assert.Equal("CW", tbird.QueryDevice("POW:MODE?"));
         }
 
         [Fact]

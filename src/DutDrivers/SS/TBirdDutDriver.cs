@@ -1449,7 +1449,7 @@ namespace Agilent.Etms.DutDrivers.SS
 
         public void HardWareConfigSet(int HwConfigNumber)
         {
-            int hWConfig = 0;
+            int hWConfig = this.HwConfigNumber;
             if (HwConfigNumber != hWConfig)
             {
                 this.WriteDevice(":DIAG:PROD:HWC:LOCK 0");
@@ -1788,11 +1788,14 @@ namespace Agilent.Etms.DutDrivers.SS
                 throw new Exception("TBirdDutDriver.ListSweepConfigure: frequency and amplitude list must be the same size if they are specified.");
             }
 
-            for (int ii = 0; ii < frequencyList_Hz.Count; ii++)
+            int pointCount = frequencyList_Hz != null ? frequencyList_Hz.Count : (amplitudeList_dBm != null ? amplitudeList_dBm.Count : 0);
+            for (int ii = 0; ii < pointCount; ii++)
             {
-                freqString = string.Format("{0}{1}{2}", freqString, frequencyList_Hz[ii], ii == frequencyList_Hz.Count - 1 ? "" : ",");
-                powString = string.Format("{0}{1}{2}", powString, amplitudeList_dBm[ii], ii == frequencyList_Hz.Count - 1 ? "" : ",");
-                if (dwellList_S != null && dwellList_S.Count == frequencyList_Hz.Count)
+                if (frequencyList_Hz != null)
+                    freqString = string.Format("{0}{1}{2}", freqString, frequencyList_Hz[ii], ii == pointCount - 1 ? "" : ",");
+                if (amplitudeList_dBm != null)
+                    powString = string.Format("{0}{1}{2}", powString, amplitudeList_dBm[ii], ii == pointCount - 1 ? "" : ",");
+                if (dwellList_S != null && dwellList_S.Count == pointCount)
                 {
                     dwellString = string.Format("{0}{1}{2}", dwellString, dwellList_S[ii], ii == dwellList_S.Count - 1 ? "" : ",");
                 }
@@ -1814,7 +1817,7 @@ namespace Agilent.Etms.DutDrivers.SS
             else
                 this.WriteDevice("FREQ:MODE CW");
             
-            if (dwellList_S != null && dwellList_S.Count == frequencyList_Hz.Count)
+            if (dwellList_S != null && dwellList_S.Count == pointCount)
                 this.WriteDevice(dwellString);
 
             this.WriteDevice(string.Format(":LIST:RETR {0}", retraceState ? "ON" : "OFF"));

@@ -758,7 +758,7 @@ namespace Agilent.Etms.DutDrivers.SS
 		{
 			get
 			{
-				return QueryDevice("pow:att:bypass?") == "0";
+				return QueryDevice("pow:att:bypass?") == "1";
 			}
 			set
 			{

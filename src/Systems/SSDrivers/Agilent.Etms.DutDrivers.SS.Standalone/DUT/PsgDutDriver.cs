@@ -1601,6 +1601,7 @@ namespace Agilent.Etms.DutDrivers.SS
                 else if (pQQVector < 0)
                 {
                     q_polarity = 1;
+                    pQQVector = -pQQVector;
                 }
                 else if (pQQVector > 0)
                 {
@@ -1755,6 +1756,7 @@ namespace Agilent.Etms.DutDrivers.SS
                 else if (pQQVector < 0)
                 {
                     q_polarity = 1;
+                    pQQVector = -pQQVector;
                 }
                 else if (pQQVector > 0)
                 {
