@@ -123,8 +123,16 @@ namespace Simulation
             }
             try
             {
-                string key = Canonical(header.TrimEnd('?'));
-                if (header.EndsWith("?"))
+                bool query = header.EndsWith("?");
+                string selector = null;
+                if (args.Count > (query ? 0 : 1) && WordPattern.IsMatch(args[0].Trim()) && Normalize(args[0]) == args[0].Trim())
+                {
+                    selector = args[0];
+                    if (!query)
+                        args.RemoveAt(0);
+                }
+                string key = Canonical(header.TrimEnd('?'), selector);
+                if (query)
                 {
                     string answer = Query(key, args);
                     if (answer != null)
@@ -161,10 +169,7 @@ namespace Simulation
                 case "SERV:PROD:CARD:DATA":
                 case "SERV:CARD:DATA": return Lookup(mCards, Unquote(args[0]), "");
                 case "MMEM:CAT": return Catalog(Unquote(args[0]));
-                default:
-                    if (args.Count > 0 && WordPattern.IsMatch(args[0].Trim()))
-                        key += " " + args[0].Trim().ToUpperInvariant();
-                    return Setting(key);
+                default: return Setting(key);
             }
         }
 
@@ -223,14 +228,7 @@ namespace Simulation
                 case "RAD:ARB:GEN:SINE": Files["WFM1:" + Unquote(args[0])] = Sine(Index(args[1]), double.Parse(Normalize(args[2]), CultureInfo.InvariantCulture)); break;
                 case "DIAG:FPGA:PROG:BIN":
                 case "DIAG:FPGA:CONF:BIN": Files[Unquote(args[0]) + ":" + Unquote(args[1])] = BlockBytes(args[2]); break;
-                default:
-                    if (args.Count > 1 && WordPattern.IsMatch(args[0].Trim()) && Normalize(args[0]) == args[0].Trim())
-                    {
-                        key += " " + args[0].Trim().ToUpperInvariant();
-                        args.RemoveAt(0);
-                    }
-                    mSettings[key] = string.Join(",", args.ConvertAll(Normalize));
-                    break;
+                default: mSettings[key] = string.Join(",", args.ConvertAll(Normalize)); break;
             }
         }
 
@@ -329,9 +327,11 @@ namespace Simulation
         }
 
         /// <summary>
-        /// A header in one form: upper case, root SOURce dropped, each mnemonic in its short form, suffix 1 dropped.
+        /// A setting's key in one form: upper case, each mnemonic in its short form, suffix 1 dropped, the optional
+        /// nodes dropped (root SOURce, LEVel:IMMediate:AMPLitude under POWer, and a last STATe unless a selector word
+        /// follows, as in "DIAG:POW:ATT:OVER:STAT MECH"), then the selector word.
         /// </summary>
-        private static string Canonical(string header)
+        private static string Canonical(string header, string selector)
         {
             List<string> nodes = new List<string>();
             foreach (string node in header.ToUpperInvariant().TrimStart(':').Split(':'))
@@ -344,7 +344,12 @@ namespace Simulation
             }
             if (nodes.Count > 1 && nodes[0] == "SOUR")
                 nodes.RemoveAt(0);
-            return string.Join(":", nodes);
+            foreach (string optional in new[] { "LEV", "IMM", "AMPL" })
+                if (nodes.Count > 1 && nodes[0] == "POW" && nodes[1] == optional)
+                    nodes.RemoveAt(1);
+            if (selector == null && nodes.Count > 1 && nodes[nodes.Count - 1] == "STAT")
+                nodes.RemoveAt(nodes.Count - 1);
+            return string.Join(":", nodes) + (selector == null ? "" : " " + selector.Trim().ToUpperInvariant());
         }
 
         /// <summary>
@@ -353,7 +358,7 @@ namespace Simulation
         private static string Key(string name)
         {
             int space = name.IndexOf(' ');
-            return space < 0 ? Canonical(name) : Canonical(name.Substring(0, space)) + " " + name.Substring(space + 1).ToUpperInvariant();
+            return space < 0 ? Canonical(name, null) : Canonical(name.Substring(0, space), name.Substring(space + 1));
         }
 
         /// <summary>

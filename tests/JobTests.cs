@@ -103,6 +103,7 @@ namespace Tests
 
             dut.SwitchParams(1000, 2000, -10, 0);
             Assert.Equal("1000000000,2000000000", dut.QueryDevice("LIST:FREQ?"));
+            Assert.False(dut.ModulationState);
             dut.ListSweepConfigure(new List<double> { 1e9, 2e9, 3e9 }, new List<double> { -10, -5, 0 }, new List<double> { 0.01, 0.02, 0.03 }, true);
             dut.ListSweepState(true);
             dut.ListConfigureTriggerIn(true, EsgCompatibleDutBase.ListTriggerInType.Bus, EsgCompatibleDutBase.ListTriggerInType.External);
@@ -523,7 +524,7 @@ namespace Tests
             Assert.Equal("2100000", esg.QueryDevice(":DM:BBF?"));
             Assert.Equal("2", esg.QueryDevice(":FREQ:SYNT?"));
             Assert.True(esg.FrequencyInternalReferenceState);
-            Assert.Equal("1", esg.QueryDevice(":RAD:GSM:BURS:STAT?"));
+            Assert.Equal("1", esg.QueryDevice(":RAD:GSM:BURS?"));
             Assert.Equal("PN23", esg.QueryDevice(":RAD:GSM:SLOT0:NORM:ENCR?"));
             Assert.Equal("1", esg.QueryDevice(":RAD:GSM:STAT?"));
         }
@@ -583,6 +584,9 @@ namespace Tests
             SimulatedSignalGenerator simulator;
             TBirdDutDriver tbird = (TBirdDutDriver)Driver("N5193A", out simulator);
 
+            tbird.AttenHoldModeSet("AttenHoldAll");
+            Assert.Equal(tbird.Vernier_dBm("Mid"), tbird.Amplitude_dBm);
+            Assert.Equal(0, tbird.AttenLevel_dB);
             tbird.InstrumentModeSet("LIST");
             tbird.FreqBandSet(3);
             tbird.FrequencyBandHoldTypeSet("High");
