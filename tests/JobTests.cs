@@ -288,6 +288,10 @@ namespace Tests
             Assert.True(Received(simulator, "CAL:IQ:USER"));
             Assert.Equal("1000000000", dut.QueryDevice("CAL:IQ:STAR?"));
             Assert.Equal("2000000000", dut.QueryDevice("CAL:IQ:STOP?"));
+            if (dut is PsgDutDriver)
+            {
+                Assert.Equal(2047, dut.LatchRead("IQM: CAL_I_DAC"));
+            }
         }
 
         [Theory]
@@ -499,6 +503,8 @@ namespace Tests
             Assert.True(mxg.Armada);
             Assert.Equal(1, mxg.LatchRead("RF: ALC_INT_BW_CTL"));
             Assert.Equal(65, mxg.LatchRead("RF: ALC_MOD_DRV_CTL"));
+            mxg.AlcSpeedUpState = false;
+            Assert.Equal(0, mxg.LatchRead("RF: ALC_INT_BW_CTL"));
             Assert.Equal("DC", mxg.QueryDevice("FM:EXT:COUP?"));
             Assert.Equal("AC", mxg.QueryDevice("PM:EXT2:COUP?"));
             Assert.Equal("EDGE", mxg.QueryDevice(":RAD:EDGE:PRES:DEF?"));

@@ -812,7 +812,7 @@ namespace Agilent.Etms.DutDrivers.SS
 				}
 				else
 				{
-					LatchWrite("RF: ALC_INT_BW_CTL", 1);
+					LatchWrite("RF: ALC_INT_BW_CTL", 0);
 					LatchWrite("RF: ALC_MOD_DRV_CTL", 65);
 				}
 			}

@@ -1136,7 +1136,7 @@ namespace Agilent.Etms.DutDrivers.SS
 
         public override void IQModulatorBiasOn()
         {
-            IQCirclePoint(0, "CAL");
+            IQCirclePoint(0, "IQ MUX");
         }
 
         public override void AMState(string amPath, bool state)
