@@ -119,11 +119,11 @@ namespace Agilent.Etms.DutDrivers.SS
 
         public override double Vernier_dBm(string vernier)
         {
-            double originalDab;
+            double vernier_dBm;
             if (vernier.ToUpper().Contains("DB")) //The String should be in the format "100dB"
             {
                 string modVernier = vernier.Substring(0, vernier.ToUpper().IndexOf("DB"));
-                originalDab = Convert.ToDouble(modVernier, CultureInfo.InvariantCulture);
+                vernier_dBm = Convert.ToDouble(modVernier, CultureInfo.InvariantCulture);
             }
             else if (vernier.ToUpper().Contains("DHI")) //Use this to adjust levels on a per instrument basis. The pattern should be in the format "DHI+100"
             {
@@ -136,9 +136,9 @@ namespace Agilent.Etms.DutDrivers.SS
                 {
                     modVernier = "0";
                 }
-                originalDab = (AttenTripPoint_dBm + 5.0) + Convert.ToDouble(modVernier, CultureInfo.InvariantCulture);
+                vernier_dBm = (AttenTripPoint_dBm + 5.0) + Convert.ToDouble(modVernier, CultureInfo.InvariantCulture);
             }
-            else if (false == double.TryParse(vernier, out originalDab))
+            else if (false == double.TryParse(vernier, out vernier_dBm))
             {
                 // check for option, N671x
                 bool is67Option = ModelNumber.Contains("67");
@@ -152,42 +152,42 @@ namespace Agilent.Etms.DutDrivers.SS
                         if (!optH1A_H29)
                         {
                             if (is67Option)
-                                originalDab = AttenTripPoint_dBm;
+                                vernier_dBm = AttenTripPoint_dBm;
                             else
-                                originalDab = AttenTripPoint_dBm - 5.0;
+                                vernier_dBm = AttenTripPoint_dBm - 5.0;
                         }
                         else
                         {
-                            originalDab = AttenTripPoint_dBm;
+                            vernier_dBm = AttenTripPoint_dBm;
                         }
                         break;
                     case "Mid":
                         if (is67Option)
-                            originalDab = AttenTripPoint_dBm + 2.5;
+                            vernier_dBm = AttenTripPoint_dBm + 2.5;
                         else if (optH1A_H29)
-                            originalDab = AttenTripPoint_dBm + 5.0;
+                            vernier_dBm = AttenTripPoint_dBm + 5.0;
                         else
-                            originalDab = AttenTripPoint_dBm;
+                            vernier_dBm = AttenTripPoint_dBm;
                         break;
                     case "Hi":
                         if (!optH1A_H29)
-                            originalDab = AttenTripPoint_dBm + 5.0;
+                            vernier_dBm = AttenTripPoint_dBm + 5.0;
                         else
-                            originalDab = AttenTripPoint_dBm + 10.0;
+                            vernier_dBm = AttenTripPoint_dBm + 10.0;
                         break;
                     case "XCalRef":
-                        originalDab = -15;
+                        vernier_dBm = -15;
                         break;
 
                     case "LowMinus5":
-                        originalDab = Vernier_dBm("Low") - 5;
+                        vernier_dBm = Vernier_dBm("Low") - 5;
                         break;
                     case "LowMinus10":
-                        originalDab = Vernier_dBm("Low") - 10;
+                        vernier_dBm = Vernier_dBm("Low") - 10;
                         break;
 
                     case "MaxSpec":
-                        originalDab = AmplitudeMaxSpecPower_dBm(Frequency_MHz, true);
+                        vernier_dBm = AmplitudeMaxSpecPower_dBm(Frequency_MHz, true);
                         break;
 
                     default:
@@ -209,17 +209,17 @@ namespace Agilent.Etms.DutDrivers.SS
                         maxSpecPowerTmp = AmplitudeMaxSpecPower_dBm(Frequency_MHz, true);
                     }
                     // if AM depth max exceed maxSpecPower level set vernierset to (maxSpecPower - AMdepth)
-                    if (originalDab + depthMax > maxSpecPowerTmp)
+                    if (vernier_dBm + depthMax > maxSpecPowerTmp)
                     {
-                        originalDab = (maxSpecPowerTmp - depthMax);
+                        vernier_dBm = (maxSpecPowerTmp - depthMax);
                     }
-                    else if (originalDab + depthMin < AlcMin_dBm)
+                    else if (vernier_dBm + depthMin < AlcMin_dBm)
                     {
-                        originalDab = ((AlcMin_dBm - depthMin));
+                        vernier_dBm = ((AlcMin_dBm - depthMin));
                     }
                 }
             }
-            return originalDab;
+            return vernier_dBm;
         }
 
         public double AlcMin_dBm
@@ -301,8 +301,8 @@ namespace Agilent.Etms.DutDrivers.SS
                 lbdiv = LowbandDividerState;
 
             int slot3 = Convert.ToInt16(ModuleVuf("PAR SLOT 3").Substring(2, 3));
-            bool slow3Ok = slot3 >= 150;
-            bool slot3Pre = !slow3Ok;
+            bool slot3Ok = slot3 >= 150;
+            bool slot3Pre = !slot3Ok;
 
             if (isHighBand)
             {
@@ -398,13 +398,13 @@ namespace Agilent.Etms.DutDrivers.SS
                             }
                         }
                     }
-                    if ((isP05G || isArb) && (freq_MHz <= 15000.0 && slow3Ok))
+                    if ((isP05G || isArb) && (freq_MHz <= 15000.0 && slot3Ok))
                     {
                         specPower = 17.0;
                         if (isG5U)
                             specPower = 18.0;
                     }
-                    else if ((isP05G || isArb) && (freq_MHz <= 30000.0 && slow3Ok))
+                    else if ((isP05G || isArb) && (freq_MHz <= 30000.0 && slot3Ok))
                     {
                         specPower = 14.0;
                         if (isG5U)
@@ -474,7 +474,7 @@ namespace Agilent.Etms.DutDrivers.SS
                             }
                         }
                     }
-                    if ((isP05G || isArb) && (!slow3Ok || !isH1SorH1E))
+                    if ((isP05G || isArb) && (!slot3Ok || !isH1SorH1E))
                     {
                         if (!isH1SorH1E)
                         {
@@ -625,7 +625,7 @@ namespace Agilent.Etms.DutDrivers.SS
                         }
                     }
                 }
-                else if (slow3Ok)
+                else if (slot3Ok)
                 {  // high power must be on at this point 
                     if (isH1SorH1E)
                     {
@@ -1242,13 +1242,13 @@ namespace Agilent.Etms.DutDrivers.SS
         {
             try
             {
-                string value;
-                if (state.TryGetValue("LpfState", out value))
+                string lpfState;
+                if (state.TryGetValue("LpfState", out lpfState))
                 {
                     state.Remove("LpfState");
-                    if (mLpfState != value)
+                    if (mLpfState != lpfState)
                     {
-                        if (value.ToUpper() == "TRUE")
+                        if (lpfState.ToUpper() == "TRUE")
                         {
                             LowbandFilterState = true;
                         }
@@ -1259,13 +1259,13 @@ namespace Agilent.Etms.DutDrivers.SS
                     }
                 }
 
-                string value2;
-                if (state.TryGetValue("DividerModeState", out value2))
+                string dividerModeState;
+                if (state.TryGetValue("DividerModeState", out dividerModeState))
                 {
                     state.Remove("DividerModeState");
-                    if (mHarState != value2)
+                    if (mHarState != dividerModeState)
                     {
-                        if (value2.ToUpper() == "TRUE")
+                        if (dividerModeState.ToUpper() == "TRUE")
                         {
                             LowbandDividerState = true;
                         }
@@ -1273,16 +1273,16 @@ namespace Agilent.Etms.DutDrivers.SS
                         {
                             LowbandDividerState = false;
                         }
-                        mHarState = value2;
+                        mHarState = dividerModeState;
                     }
                 }
-                string value3;
-                if (state.TryGetValue("WBIQModState", out value3))
+                string wbiqModState;
+                if (state.TryGetValue("WBIQModState", out wbiqModState))
                 {
                     state.Remove("WBIQModState");
-                    if (mWbiqState != value3)
+                    if (mWbiqState != wbiqModState)
                     {
-                        if (value3.ToUpper() == "TRUE")
+                        if (wbiqModState.ToUpper() == "TRUE")
                         {
                             WidebandLowbandState = true;
                         }
@@ -1290,16 +1290,16 @@ namespace Agilent.Etms.DutDrivers.SS
                         {
                             WidebandLowbandState = false;
                         }
-                        mWbiqState = value3;
+                        mWbiqState = wbiqModState;
                     }
                 }
-                string value5;
-                if (state.TryGetValue("WblbState", out value5))
+                string wblbState;
+                if (state.TryGetValue("WblbState", out wblbState))
                 {
                     state.Remove("WblbState");
-                    if (mWblbState != value5)
+                    if (mWblbState != wblbState)
                     {
-                        if (value5.ToUpper() == "TRUE")
+                        if (wblbState.ToUpper() == "TRUE")
                         {
                             WidebandLowbandState = true;
                         }
@@ -1309,13 +1309,13 @@ namespace Agilent.Etms.DutDrivers.SS
                         }
                     }
                 }
-                string value4;
-                if (state.TryGetValue("AlcState", out value4))
+                string alcState;
+                if (state.TryGetValue("AlcState", out alcState))
                 {
                     state.Remove("AlcState");
-                    if (mAlcState != value4)
+                    if (mAlcState != alcState)
                     {
-                        if (value4.ToUpper() == "TRUE")
+                        if (alcState.ToUpper() == "TRUE")
                         {
                             AlcState = true;
                         }
@@ -1325,23 +1325,23 @@ namespace Agilent.Etms.DutDrivers.SS
                         }
                     }
                 }
-                string value6;
-                if (state.TryGetValue("DmSourceState", out value6))
+                string dmSourceState;
+                if (state.TryGetValue("DmSourceState", out dmSourceState))
                 {
                     state.Remove("DmSourceState");
-                    if (mDMSource != value6)
+                    if (mDMSource != dmSourceState)
                     {
-                        DMSource = value6;
+                        DMSource = dmSourceState;
                     }
                 }
-                string value7;
-                if (state.TryGetValue("SnrState", out value7))
+                string snrState;
+                if (state.TryGetValue("SnrState", out snrState))
                 {
                     state.Remove("SnrState");
-                    if (mSnrState != value7)
+                    if (mSnrState != snrState)
                     {
-                        mSnrState = value7;
-                        if (value7.ToUpper() == "TRUE")
+                        mSnrState = snrState;
+                        if (snrState.ToUpper() == "TRUE")
                         {
                             SnrState = true;
                         }
@@ -1482,7 +1482,7 @@ namespace Agilent.Etms.DutDrivers.SS
         public void IQCirclePoint(int iqPosition, string calSource, int delayTimeMsec, double scale)
         {
             string calSection = "PsgUtils.IqCirclePoint";
-            string pQIDAC, pQSAC, pQDAC, pQIPFLAC;
+            string iDacLatch, qPolarityLatch, qDacLatch, iPolarityLatch;
             double pQIVector = 0;
             double pQQVector = 0;
             double i_polarity = 0;
@@ -1607,15 +1607,15 @@ namespace Agilent.Etms.DutDrivers.SS
                 {
                     q_polarity = 2;
                 }
-                pQIDAC = "IQM: CAL_I_DAC";
-                pQIPFLAC = "IQM: CAL_I_POL_SELECT";
-                pQDAC = "IQM: CAL_Q_DAC";
-                pQSAC = "IQM: CAL_Q_POL_SELECT";
+                iDacLatch = "IQM: CAL_I_DAC";
+                iPolarityLatch = "IQM: CAL_I_POL_SELECT";
+                qDacLatch = "IQM: CAL_Q_DAC";
+                qPolarityLatch = "IQM: CAL_Q_POL_SELECT";
 
-                LatchWrite(pQIDAC, pQIVector);
-                LatchWrite(pQIPFLAC, i_polarity);
-                LatchWrite(pQDAC, pQQVector);
-                LatchWrite(pQSAC, q_polarity);
+                LatchWrite(iDacLatch, pQIVector);
+                LatchWrite(iPolarityLatch, i_polarity);
+                LatchWrite(qDacLatch, pQQVector);
+                LatchWrite(qPolarityLatch, q_polarity);
             }
 
             if (delayTimeMsec > 0)
@@ -1636,7 +1636,7 @@ namespace Agilent.Etms.DutDrivers.SS
         public void IQCirclePoint(int iqPosition, string calSource)
         {
             string calSection = "PsgUtils.IqCirclePoint";
-            string pQIDAC, pQSAC, pQDAC, pQIPFLAC;
+            string iDacLatch, qPolarityLatch, qDacLatch, iPolarityLatch;
             double pQIVector = 0;
             double pQQVector = 0;
             double i_polarity = 0;
@@ -1762,15 +1762,15 @@ namespace Agilent.Etms.DutDrivers.SS
                 {
                     q_polarity = 2;
                 }
-                pQIDAC = "IQM: CAL_I_DAC";
-                pQIPFLAC = "IQM: CAL_I_POL_SEL";
-                pQDAC = "IQM: CAL_Q_DAC";
-                pQSAC = "IQM: CAL_Q_POL_SEL";
+                iDacLatch = "IQM: CAL_I_DAC";
+                iPolarityLatch = "IQM: CAL_I_POL_SEL";
+                qDacLatch = "IQM: CAL_Q_DAC";
+                qPolarityLatch = "IQM: CAL_Q_POL_SEL";
 
-                LatchWrite(pQIDAC, pQIVector);
-                LatchWrite(pQIPFLAC, i_polarity);
-                LatchWrite(pQDAC, pQQVector);
-                LatchWrite(pQSAC, q_polarity);
+                LatchWrite(iDacLatch, pQIVector);
+                LatchWrite(iPolarityLatch, i_polarity);
+                LatchWrite(qDacLatch, pQQVector);
+                LatchWrite(qPolarityLatch, q_polarity);
             }
 
             if (delayTimeMsec > 0)
