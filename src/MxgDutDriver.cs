@@ -41,71 +41,71 @@ namespace Agilent.Etms.DutDrivers.SS
 		public override double Vernier_dBm(string vernier)
 		{
 			// Check in case this was a Number
-			double d = 0;
-			double fd = 0;
+			double vernier_dBm = 0;
+			double modulationDelta_dB = 0;
 
-			string modULe = "";
+			string modulePrefix = "";
 			if (IsMicrowaveDut == true)
 			{
-				modULe = "MW: ";
+				modulePrefix = "MW: ";
 			}
 			else
 			{
-				modULe = "RF: ";
+				modulePrefix = "RF: ";
 			}
 
 			if (vernier.ToUpper().Contains("DB"))
 			{
 				string myString = vernier.Substring(0, vernier.ToUpper().IndexOf("DB"));
-				d = System.Convert.ToDouble(myString, System.Globalization.CultureInfo.InvariantCulture);
+				vernier_dBm = System.Convert.ToDouble(myString, System.Globalization.CultureInfo.InvariantCulture);
 			}
 				// Double.TryParse does not allow you to specify a "DB"
-			else if (!Double.TryParse(vernier, out d)) //vernier only becomes part of the number if the string is in the format exactly the way .net likes it
+			else if (!Double.TryParse(vernier, out vernier_dBm)) //vernier only becomes part of the number if the string is in the format exactly the way .net likes it
 			{
 				// Get Cal Data if we do not have it yet
-				if (mMidVernierFrequencyIndex_kHz == null) { mMidVernierFrequencyIndex_kHz = CalArrayRead(modULe + "RF CHAIN INDEX"); }
-				if (mMidVernierPower_dBm == null) { mMidVernierPower_dBm = CalArrayRead(modULe + "ALC REF DAC MIDV POWER"); }
-				if (mAlcVmin_dB == null) { mAlcVmin_dB = CalArrayRead(modULe + "ALC VMIN"); }
+				if (mMidVernierFrequencyIndex_kHz == null) { mMidVernierFrequencyIndex_kHz = CalArrayRead(modulePrefix + "RF CHAIN INDEX"); }
+				if (mMidVernierPower_dBm == null) { mMidVernierPower_dBm = CalArrayRead(modulePrefix + "ALC REF DAC MIDV POWER"); }
+				if (mAlcVmin_dB == null) { mAlcVmin_dB = CalArrayRead(modulePrefix + "ALC VMIN"); }
 
 				if (AMStateGet() == true)
 				{
-					if (mAlcAMMidvDelta_dB == null) { mAlcAMMidvDelta_dB = CalArrayRead(modULe + "ALC AM MIDV DELTA"); }
-					fd = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAlcAMMidvDelta_dB, mMidVernierFrequencyIndex_kHz, true);
+					if (mAlcAMMidvDelta_dB == null) { mAlcAMMidvDelta_dB = CalArrayRead(modulePrefix + "ALC AM MIDV DELTA"); }
+					modulationDelta_dB = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAlcAMMidvDelta_dB, mMidVernierFrequencyIndex_kHz, true);
 				}
 				if (IsDigitalDut == true)
 				{
 					if (DMState == true)
 					{
-						if (mAlcDigitalMidvDelta_dB == null) { mAlcDigitalMidvDelta_dB = CalArrayRead(modULe + "ALC DIGITAL MIDV DELTA"); }
-						fd = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAlcDigitalMidvDelta_dB, mMidVernierFrequencyIndex_kHz, true);
+						if (mAlcDigitalMidvDelta_dB == null) { mAlcDigitalMidvDelta_dB = CalArrayRead(modulePrefix + "ALC DIGITAL MIDV DELTA"); }
+						modulationDelta_dB = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAlcDigitalMidvDelta_dB, mMidVernierFrequencyIndex_kHz, true);
 					}
 				}
 				
 				switch (vernier)
 				{
 					case "Low":
-						d = AttenTripPoint_dBm  ;
+						vernier_dBm = AttenTripPoint_dBm  ;
 						break;
 					case "Mid":
-						d = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mMidVernierPower_dBm, mMidVernierFrequencyIndex_kHz, true) + fd ;
+						vernier_dBm = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mMidVernierPower_dBm, mMidVernierFrequencyIndex_kHz, true) + modulationDelta_dB ;
 						break;
 					case "Hi":
-						d = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mMidVernierPower_dBm, mMidVernierFrequencyIndex_kHz, true)  - MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAlcVmin_dB, mMidVernierFrequencyIndex_kHz, true) + fd ;
+						vernier_dBm = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mMidVernierPower_dBm, mMidVernierFrequencyIndex_kHz, true)  - MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAlcVmin_dB, mMidVernierFrequencyIndex_kHz, true) + modulationDelta_dB ;
 						break;
 					case "LowMinus5":
-						d = AttenTripPoint_dBm  - 5;
+						vernier_dBm = AttenTripPoint_dBm  - 5;
 						break;
 					case "LowMinus10":
-						d = AttenTripPoint_dBm  - 10;
+						vernier_dBm = AttenTripPoint_dBm  - 10;
 						break;
 					case "MaxSpec":
-						d = AmplitudeMaxSpecPower_dBm(Frequency_MHz);
+						vernier_dBm = AmplitudeMaxSpecPower_dBm(Frequency_MHz);
 						break;
 					case "XCalRef": // Usually Min ALC Levelling
-						d = -15;
+						vernier_dBm = -15;
 						break;
 					case "Max":
-						d = 30;
+						vernier_dBm = 30;
 						break;
 					default:
 						throw new NotImplementedException("This vernier level not implimented");
@@ -113,25 +113,25 @@ namespace Agilent.Etms.DutDrivers.SS
 
 				if (AMStateGet() == true)
 				{
-					double susDeviation = Math.Max(-15, 20 * Math.Log10(1 - (AMDepthGet() / 100)));
-					double sdusDeviation = 20 * Math.Log10(1 + (AMDepthGet() / 100));
+					double troughDeviation_dB = Math.Max(-15, 20 * Math.Log10(1 - (AMDepthGet() / 100)));
+					double peakDeviation_dB = 20 * Math.Log10(1 + (AMDepthGet() / 100));
 					double MaxSpec = AmplitudeMaxSpecPower_dBm(Frequency_MHz);
-					if ((d + sdusDeviation) > MaxSpec)
-					{ d = MaxSpec - sdusDeviation; }
-					else if ((d + susDeviation) < AlcMin_dBm())
-					{ d = AlcMin_dBm() - susDeviation; }
+					if ((vernier_dBm + peakDeviation_dB) > MaxSpec)
+					{ vernier_dBm = MaxSpec - peakDeviation_dB; }
+					else if ((vernier_dBm + troughDeviation_dB) < AlcMin_dBm())
+					{ vernier_dBm = AlcMin_dBm() - troughDeviation_dB; }
 				}
 			}
-			return d;
+			return vernier_dBm;
 		}
 
 		private double AlcMin_dBm ()
 		{
-			double ru = -15;
+			double alcMin_dBm = -15;
 
-			if(OptionPresent ("532")|| OptionPresent ("540")) ru = -20;
+			if(OptionPresent ("532")|| OptionPresent ("540")) alcMin_dBm = -20;
 
-			return ru;
+			return alcMin_dBm;
 		}
 
 		/// <summary>
@@ -142,39 +142,39 @@ namespace Agilent.Etms.DutDrivers.SS
 		{
 			get
 			{
-				double modifyVer= 0;
+				double modulationDelta_dB= 0;
 
-				string modULe = "";
+				string modulePrefix = "";
 				if (IsMicrowaveDut == true)
 				{
-					modULe = "MW: ";
+					modulePrefix = "MW: ";
 				}
 				else
 				{
-					modULe = "RF: ";
+					modulePrefix = "RF: ";
 				}
 
-				if (mMidVernierFrequencyIndex_kHz == null) { mMidVernierFrequencyIndex_kHz = CalArrayRead(modULe + "RF CHAIN INDEX"); }
+				if (mMidVernierFrequencyIndex_kHz == null) { mMidVernierFrequencyIndex_kHz = CalArrayRead(modulePrefix + "RF CHAIN INDEX"); }
 
 				if (AMStateGet() == true)
 				{
-					if (mAlcAMMidvDelta_dB == null) { mAlcAMMidvDelta_dB = CalArrayRead(modULe + "ALC AM MIDV DELTA"); }
-					modifyVer = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAlcAMMidvDelta_dB, mMidVernierFrequencyIndex_kHz, true);
+					if (mAlcAMMidvDelta_dB == null) { mAlcAMMidvDelta_dB = CalArrayRead(modulePrefix + "ALC AM MIDV DELTA"); }
+					modulationDelta_dB = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAlcAMMidvDelta_dB, mMidVernierFrequencyIndex_kHz, true);
 				}
 				if (IsDigitalDut == true)
 				{
 					if (DMState == true)
 					{
-						if (mAlcDigitalMidvDelta_dB == null) { mAlcDigitalMidvDelta_dB = CalArrayRead(modULe + "ALC DIGITAL MIDV DELTA"); }
-						modifyVer = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAlcDigitalMidvDelta_dB, mMidVernierFrequencyIndex_kHz, true);
+						if (mAlcDigitalMidvDelta_dB == null) { mAlcDigitalMidvDelta_dB = CalArrayRead(modulePrefix + "ALC DIGITAL MIDV DELTA"); }
+						modulationDelta_dB = MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAlcDigitalMidvDelta_dB, mMidVernierFrequencyIndex_kHz, true);
 					}
 				}
 
 				if (mAttenTrip_dBm == null)
 				{
 					// Get Cal Data if we do not have it yet
-					if (mMidVernierPower_dBm == null) { mMidVernierPower_dBm = CalArrayRead(modULe + "ALC REF DAC MIDV POWER"); }
-					if (mAlcVmin_dB == null) { mAlcVmin_dB = CalArrayRead(modULe + "ALC VMIN"); }
+					if (mMidVernierPower_dBm == null) { mMidVernierPower_dBm = CalArrayRead(modulePrefix + "ALC REF DAC MIDV POWER"); }
+					if (mAlcVmin_dB == null) { mAlcVmin_dB = CalArrayRead(modulePrefix + "ALC VMIN"); }
 
 					mAttenTrip_dBm = new List<double>();
 					for (int l = 0; l < mMidVernierPower_dBm.Count; ++l)
@@ -183,7 +183,7 @@ namespace Agilent.Etms.DutDrivers.SS
 					}
 				}
 
-				return MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAttenTrip_dBm, mMidVernierFrequencyIndex_kHz, true) + modifyVer;
+				return MiscUtils.getCalArrayElementUsingIndex(Frequency_MHz * 1000, mAttenTrip_dBm, mMidVernierFrequencyIndex_kHz, true) + modulationDelta_dB;
 			}
 		}
 
@@ -706,11 +706,11 @@ namespace Agilent.Etms.DutDrivers.SS
 		{
 			get
 			{
-				bool sAmmie = false;
+				bool isArmada = false;
 				if (ModelNumber == "N5171B" || ModelNumber == "N5172B"
 					|| ModelNumber == "N5181B" || ModelNumber == "N5182B")
-					sAmmie = true;
-				return sAmmie;
+					isArmada = true;
+				return isArmada;
 			}
 		}
 
@@ -726,7 +726,7 @@ namespace Agilent.Etms.DutDrivers.SS
 			WriteDevice(string.Format("{0}:{1}:COUP {2}", pmPath, modSource, coupling));
 		}
 
-		public override void FMCoupling (string pmPath, string analogModulationSource, string coupling)
+		public override void FMCoupling (string fmPath, string analogModulationSource, string coupling)
 		{
 			//in new firmware the MXG options for coupling are AC,DC,UNCalibrated
 			//this hack allows the NDD tests to still function
@@ -735,7 +735,7 @@ namespace Agilent.Etms.DutDrivers.SS
 				modSource = "EXT";
 			else
 				modSource = analogModulationSource;
-			WriteDevice(string.Format("{0}:{1}:COUP {2}", pmPath, modSource, coupling));
+			WriteDevice(string.Format("{0}:{1}:COUP {2}", fmPath, modSource, coupling));
 		}
 
 		public override int AttenLevel_dB
