@@ -1447,13 +1447,13 @@ namespace Agilent.Etms.DutDrivers.SS
         {
         }
 
-        public void HardWareConfigSet(int HwConfigNumber)
+        public void HardWareConfigSet(int hwConfigNumber)
         {
-            int hWConfig = this.HwConfigNumber;
-            if (HwConfigNumber != hWConfig)
+            int currentHwConfig = this.HwConfigNumber;
+            if (hwConfigNumber != currentHwConfig)
             {
                 this.WriteDevice(":DIAG:PROD:HWC:LOCK 0");
-                this.WriteDevice(":DIAG:PROD:HWC " + HwConfigNumber);
+                this.WriteDevice(":DIAG:PROD:HWC " + hwConfigNumber);
                 this.WriteDevice(":DIAG:PROD:HWC:LOCK 1");
             }
         }
