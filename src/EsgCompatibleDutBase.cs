@@ -552,8 +552,7 @@ namespace Agilent.Etms.DutDrivers.SS {
         return retval;
       }
       set {
-        int atten = value;
-        WriteDevice(string.Format(":POW:ATT {0} DB", atten));
+        WriteDevice(string.Format(":POW:ATT {0} DB", value));
       }
     }
 
@@ -1772,25 +1771,15 @@ namespace Agilent.Etms.DutDrivers.SS {
         public virtual double ArbRunTimeScalingPercent
         {
               get {
-                String retVal = "";
-                Double retNum = 0;
-
-                retVal = QueryDevice(":RAD:ARB:RSCALING?");
-                retNum = Convert.ToDouble(retVal, CultureInfo.InvariantCulture);
-                return retNum;
+                return Convert.ToDouble(QueryDevice(":RAD:ARB:RSCALING?"), CultureInfo.InvariantCulture);
               }
               set { WriteDevice(":RAD:ARB:RSCALING " + value.ToString()); }
         }
 
         public virtual double ArbClockRate_MHz {
           get {
-                String retVal = "";
-                Double retNum = 0;
-
                 MfgUtils.LoggingUtils.WriteTextBasedOnVerbosity(MfgUtils.LogVerbosityEnum.INFO, "Query source for for current Arb clock rate in MHz.");
-                retVal = QueryDevice(":RAD:DMOD:ARB:SCLOCK:RATE?");
-                retNum = Convert.ToDouble(retVal, CultureInfo.InvariantCulture)/1e6;
-                return retNum;
+                return Convert.ToDouble(QueryDevice(":RAD:DMOD:ARB:SCLOCK:RATE?"), CultureInfo.InvariantCulture)/1e6;
               }
               set {
                 String unit = "MHz";
@@ -2573,8 +2562,7 @@ namespace Agilent.Etms.DutDrivers.SS {
 
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFO, string.Format("Storing {0} cal array ...", calArrayName), 10);
             int index = 0;
-            foreach (double item in calArray) {
-              double value = (double)item;
+            foreach (double value in calArray) {
               //Write value to array
               CalArrayWriteElement(calArrayName, index, value);
               index++;

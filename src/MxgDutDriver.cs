@@ -552,10 +552,7 @@ namespace Agilent.Etms.DutDrivers.SS
 		{
 			get
 			{
-				bool ChannCorr = false;
-
-				ChannCorr = (QueryDevice(":DM:INT:CHAN:CORR:STATE?") == "1");
-				return ChannCorr;
+				return QueryDevice(":DM:INT:CHAN:CORR:STATE?") == "1";
 			}
 			set 
 			{
@@ -603,7 +600,7 @@ namespace Agilent.Etms.DutDrivers.SS
 				WriteDevice("cal:iq:user");
 
 				// wait until completed, or until we time out.
-				for (int i = 0; i < System.Math.Round((double)(timeout_ms / loopInterval_ms), 0); i++)
+				for (int i = 0; i < System.Math.Round(timeout_ms / loopInterval_ms, 0); i++)
 				{
 					mCommonLib.LogInfo(LogVerbosityEnum.RESULT, "*Executing User IQ Calibration ...", loopInterval_ms);
 					MiscUtils.sleep((int)loopInterval_ms);
@@ -656,7 +653,7 @@ namespace Agilent.Etms.DutDrivers.SS
 				WriteDevice("cal:iq:full");
 
 				// wait until completed, or until we time out.
-				for (int i = 0; i < System.Math.Round((double)(timeout_ms / loopInterval_ms), 0); i++)
+				for (int i = 0; i < System.Math.Round(timeout_ms / loopInterval_ms, 0); i++)
 				{
 					mCommonLib.LogInfo(LogVerbosityEnum.RESULT, "*Executing Factory IQ Calibration ...", loopInterval_ms);
 					MiscUtils.sleep((int)loopInterval_ms);
@@ -945,12 +942,7 @@ namespace Agilent.Etms.DutDrivers.SS
 		{
 			get
 			{
-				string val = "";
-				double dVal = 0;
-
-				val = QueryDevice(":RAD:ARB:BAS:FREQ:OFFSET?");
-				dVal = System.Convert.ToDouble(val, System.Globalization.CultureInfo.InvariantCulture);
-				return dVal;
+				return System.Convert.ToDouble(QueryDevice(":RAD:ARB:BAS:FREQ:OFFSET?"), System.Globalization.CultureInfo.InvariantCulture);
 			}
 			set
 			{

@@ -1103,7 +1103,7 @@ namespace Agilent.Etms.DutDrivers.SS
                     case "Bbg1":
                     case "Ext600":
                     case "Off":
-                        WriteDevice("source:dm:external:source " + Convert.ToString(value));
+                        WriteDevice("source:dm:external:source " + value);
                         break;
                     case "Cal":
                         WriteDevice(":SOUR:DM:SOUR CAL");
@@ -1504,12 +1504,12 @@ namespace Agilent.Etms.DutDrivers.SS
             switch (calSource)
             {
                 case "IQ MUX":
-                    psgCalAmp = (double)2047;
-                    pOffset = (double)0;
+                    psgCalAmp = 2047;
+                    pOffset = 0;
                     break;
                 case "IQ MUX I":
-                    psgCalAmp = (double)4095;
-                    pOffset = (double)0;
+                    psgCalAmp = 4095;
+                    pOffset = 0;
                     break;
             }
             psgCalAmp = psgCalAmp * scale;
@@ -1659,12 +1659,12 @@ namespace Agilent.Etms.DutDrivers.SS
             switch (calSource)
             {
                 case "IQ MUX":
-                    psgCalAmp = (double)2047;
-                    pOffset = (double)0;
+                    psgCalAmp = 2047;
+                    pOffset = 0;
                     break;
                 case "IQ MUX I":
-                    psgCalAmp = (double)4095;
-                    pOffset = (double)0;
+                    psgCalAmp = 4095;
+                    pOffset = 0;
                     break;
             }
             psgCalAmp = psgCalAmp * scale;

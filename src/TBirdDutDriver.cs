@@ -64,7 +64,7 @@ namespace Agilent.Etms.DutDrivers.SS
         private double mElecAttenThreshold;
         private int mNumElecAttenSteps;
         private int mNumMechAttenSteps;
-        private List<System.Double> mElecAttenLookup;
+        private List<double> mElecAttenLookup;
 
         private bool mRetrievedBandInformation = false;
 
