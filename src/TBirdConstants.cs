@@ -1,6 +1,6 @@
 namespace Agilent.Etms.DutDrivers.SS
 {
-    // Used to get the voltage levels of FPGA image supplies
+    // Vernier levels of the T-Bird: B with the electronic attenuator bypassed, E with it in its 0 dB step
     public class TBirdVernierLevel : EsgCompatibleDutBase.VernierLevel
     {
         public const string BLow = "BLow";
