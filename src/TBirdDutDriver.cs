@@ -457,10 +457,9 @@ namespace Agilent.Etms.DutDrivers.SS
             hwcByAttenBand = new Dictionary<int, List<int>>();
             //fill out hwc by band, use known bands and not arbitrary count
             //as array may contain 0's in the beginning/middle
-            int hwc, attenBand;
-            for (hwc = 0; hwc < hW_Config_To_Atten.Count; hwc++)
+            for (int hwc = 0; hwc < hW_Config_To_Atten.Count; hwc++)
             {
-                attenBand = Convert.ToInt32(hW_Config_To_Atten[hwc]);
+                int attenBand = Convert.ToInt32(hW_Config_To_Atten[hwc]);
                 if (frequencyBandsByHwc.ContainsKey(hwc))
                 {
                     if (!hwcByAttenBand.ContainsKey(attenBand))
@@ -476,9 +475,8 @@ namespace Agilent.Etms.DutDrivers.SS
             double lBand, hBand;
             int freqNum;
 
-            foreach (int attenBand_ in hwcByAttenBand.Keys)
+            foreach (int attenBand in hwcByAttenBand.Keys)
             {
-                attenBand = attenBand_;
                 attenFreqStep = freqSpacing[attenBand];
                 GetCalFrequenciesforAttenBand(hwcByAttenBand, freqBandLow, freqBandHigh, frequencyBandsByHwc, attenBand, attenFreqStep, out lBand, out hBand, out minFreq, out maxFreq);
                 calFreqs.Add(attenBand, new List<double>());
