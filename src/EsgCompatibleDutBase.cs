@@ -277,8 +277,8 @@ namespace Agilent.Etms.DutDrivers.SS {
 
       WriteDevice("LIST:TRIG:SOUR EXT");
       WriteDevice("TRIG:SLOPE POS");
-      WriteDevice(String.Format("LIST:FREQ {0},{1}", startFreq_MHz * 1000000L, stopFreq_MHz * 1000000L));
-      WriteDevice(String.Format("LIST:POW {0},{1}", startPower_dBm, stopPower_dBm));
+      WriteDevice(String.Format(CultureInfo.InvariantCulture, "LIST:FREQ {0},{1}", startFreq_MHz * 1000000L, stopFreq_MHz * 1000000L));
+      WriteDevice(String.Format(CultureInfo.InvariantCulture, "LIST:POW {0},{1}", startPower_dBm, stopPower_dBm));
       WriteDevice("OUTPut:MOD OFF");
       WriteDevice("POW:MODE LIST");
       WriteDevice("FREQ:MODE LIST");
@@ -320,13 +320,13 @@ namespace Agilent.Etms.DutDrivers.SS {
                 for (int pointIndex = 0; pointIndex < pointCount; pointIndex++)
                 {
                     if (frequencyList_Hz != null)
-                        frequencyList_Command = String.Format("{0}{1}{2}", frequencyList_Command, frequencyList_Hz[pointIndex], pointIndex == pointCount - 1 ? "" : ",");
+                        frequencyList_Command = String.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", frequencyList_Command, frequencyList_Hz[pointIndex], pointIndex == pointCount - 1 ? "" : ",");
                     if (amplitudeList_dBm != null)
-                        amplitudeList_Command = String.Format("{0}{1}{2}", amplitudeList_Command, amplitudeList_dBm[pointIndex], pointIndex == pointCount - 1 ? "" : ",");
+                        amplitudeList_Command = String.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", amplitudeList_Command, amplitudeList_dBm[pointIndex], pointIndex == pointCount - 1 ? "" : ",");
 
                     if ((dwellList_S != null) && (dwellList_S.Count == pointCount))
                     {
-                        dwellList_Command = String.Format("{0}{1}{2}", dwellList_Command, dwellList_S[pointIndex], pointIndex == dwellList_S.Count - 1 ? "" : ",");
+                        dwellList_Command = String.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", dwellList_Command, dwellList_S[pointIndex], pointIndex == dwellList_S.Count - 1 ? "" : ",");
                     }
                 }
                 if (amplitudeList_dBm != null)
@@ -632,7 +632,7 @@ namespace Agilent.Etms.DutDrivers.SS {
         int result;        
         QueryDevice(":STAT:QUES:POW:COND?", out result);
         //If bit is set instrument is unleveled
-        if (result ==2){
+        if ((result & 2) == 2){
           this.mCommonLib.LogInfo(LogVerbosityEnum.DEBUG, string.Format("Unleveled with status byte {0}", result));
           return true;
         }
@@ -745,7 +745,7 @@ namespace Agilent.Etms.DutDrivers.SS {
     /// <param name="phase">The phase setting for the tone.</param>
     /// <param name="state">The state boolean for the tone (ON/OFF).</param>
     public void MultitoneEditTable(int toneNumber, double power_dB, double phase, bool state) {
-      WriteDevice(string.Format("RAD:MTON:ARB:SET:TABL:ROW {0},{1},{2},{3}", toneNumber, power_dB,
+      WriteDevice(string.Format(CultureInfo.InvariantCulture, "RAD:MTON:ARB:SET:TABL:ROW {0},{1},{2},{3}", toneNumber, power_dB,
                                                                              phase, state ? 1 : 0));
     }
 
@@ -2021,6 +2021,7 @@ namespace Agilent.Etms.DutDrivers.SS {
                 {
                     string msg = "Error during DUT Power On Preset.  Failed to reestablish connection to DUT.";
                     this.mCommonLib.LogInfo(LogVerbosityEnum.INFO, msg);
+                    TimeOut_ms = timeout_original;
                     throw new Exception(msg);
                 }
             }
@@ -2452,6 +2453,7 @@ namespace Agilent.Etms.DutDrivers.SS {
                   calArrayName, size);
                 this.WriteDevice(cmd);
                 mCalArrayNames[calArrayName] = size;
+                mCalArraysRead.Remove(calArrayName);
             }
         }
         /// <summary>
@@ -2548,7 +2550,8 @@ namespace Agilent.Etms.DutDrivers.SS {
             throw new Exception(msg);
           }
           
-          WriteDevice(string.Format(":SERV:PRODUCTION:CAL '{0}',{1},{2}",
+          mCalArraysRead.Remove(calArrayName);
+          WriteDevice(string.Format(CultureInfo.InvariantCulture, ":SERV:PRODUCTION:CAL '{0}',{1},{2}",
             calArrayName, index, value));
         }
 
@@ -2616,6 +2619,7 @@ namespace Agilent.Etms.DutDrivers.SS {
         }
 
         public void CalArrayRestore(string calArrayName) {
+          mCalArraysRead.Remove(calArrayName);
           WriteDevice("SERVice:CALibrate:RESTore '" + calArrayName + "'");
         }
 

@@ -971,32 +971,38 @@ namespace Agilent.Etms.DutDrivers.SS
                 List<String> backupList = new List<string>();
                 int fileListInt;
                 FileSystemUnlock();
-                fileListString = QueryDevice("mmem:cat? '/vol/flash/iq cal'");
-                fileList = new List<String>(fileListString.Split(',').ToList());
-                fileList.RemoveAt(1); //Remove path name
-                fileList.RemoveAt(0);  //Remove fre memory string
-                this.mCommonLib.LogInfo(LogVerbosityEnum.Minimal, "Storing the Factory IQ Calibration to module NVRAM.");
-                foreach (string filename in fileList)
+                try
                 {
-                    if (filename != "UNKN" && !int.TryParse(filename, out fileListInt))
+                    fileListString = QueryDevice("mmem:cat? '/vol/flash/iq cal'");
+                    fileList = new List<String>(fileListString.Split(',').ToList());
+                    fileList.RemoveAt(1); //Remove path name
+                    fileList.RemoveAt(0);  //Remove fre memory string
+                    this.mCommonLib.LogInfo(LogVerbosityEnum.Minimal, "Storing the Factory IQ Calibration to module NVRAM.");
+                    foreach (string filename in fileList)
                     {
-                        this.mCommonLib.LogInfo(LogVerbosityEnum.Minimal, filename);
-                        FileCopy("/vol/flash/iq cal/" + filename, "/vol/flash/cal/" + filename);
+                        if (filename != "UNKN" && !int.TryParse(filename, out fileListInt))
+                        {
+                            this.mCommonLib.LogInfo(LogVerbosityEnum.Minimal, filename);
+                            FileCopy("/vol/flash/iq cal/" + filename, "/vol/flash/cal/" + filename);
+                        }
                     }
-                }
-                errorMessageFactory = GetError();
-                this.mCommonLib.LogInfo(LogVerbosityEnum.Errors, errorMessageFactory);
+                    errorMessageFactory = GetError();
+                    this.mCommonLib.LogInfo(LogVerbosityEnum.Errors, errorMessageFactory);
 
-                FileSystemBackup();
-                this.mCommonLib.LogInfo(LogVerbosityEnum.Minimal, "*Backup Module NVRAM ...", iqTimeout / 2);
-                MiscUtils.sleep((int)(iqTimeout / 2));
-                if (!OperationComplete((int)iqTimeout / 2))
-                {
-                    throw new Exception("Factory IQ Calibration backup timed out after 6 minutes!");
+                    FileSystemBackup();
+                    this.mCommonLib.LogInfo(LogVerbosityEnum.Minimal, "*Backup Module NVRAM ...", iqTimeout / 2);
+                    MiscUtils.sleep((int)(iqTimeout / 2));
+                    if (!OperationComplete((int)iqTimeout / 2))
+                    {
+                        throw new Exception("Factory IQ Calibration backup timed out after 6 minutes!");
+                    }
+                    errorMessageBackup = GetError();
+                    this.mCommonLib.LogInfo(LogVerbosityEnum.Errors, errorMessageBackup);
                 }
-                errorMessageBackup = GetError();
-                this.mCommonLib.LogInfo(LogVerbosityEnum.Errors, errorMessageBackup);
-                FileSystemLock();
+                finally
+                {
+                    FileSystemLock();
+                }
             }
             return passFlag;
         }

@@ -60,7 +60,7 @@ namespace Agilent.Etms.DutDrivers.SS
 				vernier_dBm = System.Convert.ToDouble(myString, System.Globalization.CultureInfo.InvariantCulture);
 			}
 				// Double.TryParse does not allow you to specify a "DB"
-			else if (!Double.TryParse(vernier, out vernier_dBm)) //vernier only becomes part of the number if the string is in the format exactly the way .net likes it
+			else if (!Double.TryParse(vernier, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out vernier_dBm)) //vernier only becomes part of the number if the string is in the format exactly the way .net likes it
 			{
 				// Get Cal Data if we do not have it yet
 				if (mMidVernierFrequencyIndex_kHz == null) { mMidVernierFrequencyIndex_kHz = CalArrayRead(modulePrefix + "RF CHAIN INDEX"); }

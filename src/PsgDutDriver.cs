@@ -84,6 +84,7 @@ namespace Agilent.Etms.DutDrivers.SS
                         WriteDevice(":SOUR:LFDIVIDER OFF");
                         WriteDevice(":SOUR:LBFILTER OFF");
                     }
+                    mSnrState = value.ToString();
                 }
                 else
                 {
@@ -138,7 +139,7 @@ namespace Agilent.Etms.DutDrivers.SS
                 }
                 vernier_dBm = (AttenTripPoint_dBm + 5.0) + Convert.ToDouble(modVernier, CultureInfo.InvariantCulture);
             }
-            else if (false == double.TryParse(vernier, out vernier_dBm))
+            else if (false == double.TryParse(vernier, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out vernier_dBm))
             {
                 // check for option, N671x
                 bool is67Option = ModelNumber.Contains("67");
@@ -1027,30 +1028,36 @@ namespace Agilent.Etms.DutDrivers.SS
                 int parsedNumber;
                 FileSystemUnlock();
 
-                calDatStr = QueryDevice("mmem:cat? '/vol/flash/iq cal'");
-                fileNames = new List<string>(calDatStr.Split(','));
-                fileNames.RemoveAt(1);
-                fileNames.RemoveAt(0);
-
-                mCommonLib.LogInfo(LogVerbosityEnum.Info4, "Storing the Factory IQ Calibration to module NVRAM.");
-                foreach (string file in fileNames)
+                try
                 {
-                    //*Find which inidividual Calibration files to iterate through by parsing
-                    //*the returned string from the mmem:cat? query for non-fs path directories
-                    if (file != "UNKN" && !int.TryParse(file, out parsedNumber))
+                    calDatStr = QueryDevice("mmem:cat? '/vol/flash/iq cal'");
+                    fileNames = new List<string>(calDatStr.Split(','));
+                    fileNames.RemoveAt(1);
+                    fileNames.RemoveAt(0);
+
+                    mCommonLib.LogInfo(LogVerbosityEnum.Info4, "Storing the Factory IQ Calibration to module NVRAM.");
+                    foreach (string file in fileNames)
                     {
-                        mCommonLib.LogInfo(LogVerbosityEnum.Info4, file);
-                        FileCopy("/vol/flash/iq cal/" + file, "/vol/flash/cal/" + file);
+                        //*Find which inidividual Calibration files to iterate through by parsing
+                        //*the returned string from the mmem:cat? query for non-fs path directories
+                        if (file != "UNKN" && !int.TryParse(file, out parsedNumber))
+                        {
+                            mCommonLib.LogInfo(LogVerbosityEnum.Info4, file);
+                            FileCopy("/vol/flash/iq cal/" + file, "/vol/flash/cal/" + file);
+                        }
+                    }
+                    FileSystemBackup();
+
+                    //* STEP 13: Check for instrument completion *
+                    if (!OperationComplete(TotalWaitTime_msec))
+                    {
+                        throw new Exception("Factory IQ Calibration backup timed out after 20 minutes!");
                     }
                 }
-                FileSystemBackup();
-
-                //* STEP 13: Check for instrument completion *
-                if (!OperationComplete(TotalWaitTime_msec))
+                finally
                 {
-                    throw new Exception("Factory IQ Calibration backup timed out after 20 minutes!");
+                    FileSystemLock();
                 }
-                FileSystemLock();
             }
             return retvalue;
         }

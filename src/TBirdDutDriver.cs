@@ -1096,7 +1096,7 @@ namespace Agilent.Etms.DutDrivers.SS
                 string header = vernier.Substring(0, vernier.ToUpper().IndexOf("DB"));
                 retLevel = Convert.ToDouble(header, CultureInfo.InvariantCulture);
             }
-            else if (double.TryParse(vernier, out retLevel)) 
+            else if (double.TryParse(vernier, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out retLevel)) 
             {
                     //Nothing to do - assignment occurs in the try 
             }
@@ -1282,10 +1282,10 @@ namespace Agilent.Etms.DutDrivers.SS
                         this.EnhanceSpurModeSet(dutState["EnhanceSpurMode"]);
                         break;
                     case "CleanUpLoopBandWidth":
-                        this.CleanUpLoopModeSet(dutState["CleanUpLoopBandWidth"]);
+                        this.CleanUpLoopModeSet("CleanUpLoopBandWidth");
                         break;
                     case "CleanUpLoopOffsets":
-                        this.CleanUpLoopModeSet(dutState["CleanUpLoopOffsets"]);
+                        this.CleanUpLoopModeSet("CleanUpLoopOffsets");
                         break;
                     case "DitherMode":
                         this.DitherModeSet(dutState["DitherMode"]);
@@ -1790,12 +1790,12 @@ namespace Agilent.Etms.DutDrivers.SS
             for (int ii = 0; ii < pointCount; ii++)
             {
                 if (frequencyList_Hz != null)
-                    freqString = string.Format("{0}{1}{2}", freqString, frequencyList_Hz[ii], ii == pointCount - 1 ? "" : ",");
+                    freqString = string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", freqString, frequencyList_Hz[ii], ii == pointCount - 1 ? "" : ",");
                 if (amplitudeList_dBm != null)
-                    powString = string.Format("{0}{1}{2}", powString, amplitudeList_dBm[ii], ii == pointCount - 1 ? "" : ",");
+                    powString = string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", powString, amplitudeList_dBm[ii], ii == pointCount - 1 ? "" : ",");
                 if (dwellList_S != null && dwellList_S.Count == pointCount)
                 {
-                    dwellString = string.Format("{0}{1}{2}", dwellString, dwellList_S[ii], ii == dwellList_S.Count - 1 ? "" : ",");
+                    dwellString = string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", dwellString, dwellList_S[ii], ii == dwellList_S.Count - 1 ? "" : ",");
                 }
             }
 
@@ -1965,6 +1965,7 @@ namespace Agilent.Etms.DutDrivers.SS
             this.WriteDevice(this.firmwareTrigHeader + "AUTO OFF");
             this.WriteDevice(this.firmwareTrigHeader + "SOUR EXT");
             this.WriteDevice(this.firmwareTrigHeader + "EXT:SOUR " + type);
+            this.WriteDevice(this.firmwareTrigHeader + (positive ? "SLOP POS" : "SLOP NEG"));
             this.OperationComplete();
         }
 

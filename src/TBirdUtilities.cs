@@ -3,6 +3,7 @@
 //============================================================================
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 using Agilent.Apa.MfgTools.MfgUtils;
@@ -89,7 +90,7 @@ namespace Agilent.Etms.DutDrivers.SS
     public const string LatchModDrvCtl           = "RF: ALC_MOD_DRV_CTL";
 
     // Synth latches
-    public const string SynthIntCond = "RF: INT_CONITION";                  // declared here for easier overall support
+    public const string SynthIntCond = "RF: INT_CONDITION";                 // declared here for easier overall support
     public const string SynthSumOpenLoopL = "RF: SYNTH_SUM_OPEN_LOOP_L";
     public const string SynthOffsetCtl = "RF: SYNTH_OFFSET_CTL";
     public const string SynthOffsetDac = "RF: SYNTH_OFFSET_DAC";
@@ -228,15 +229,15 @@ namespace Agilent.Etms.DutDrivers.SS
 		//---------------------------------------------------------------------------------
 		public static void DownloadDefaultArray(TBirdDutDriver dut, string readFileLocation, out List<double> calArray)
 		{
-            FileStream fs = new FileStream(readFileLocation, FileMode.Open, FileAccess.Read);
-            StreamReader sr = new StreamReader(fs);
+            using FileStream fs = new FileStream(readFileLocation, FileMode.Open, FileAccess.Read);
+            using StreamReader sr = new StreamReader(fs);
             calArray = new List<double>();
            
             do
             {
                 string temp= sr.ReadLine();
                 string[] bothNumbers = temp.Split(',');
-                calArray.Add(Convert.ToDouble(bothNumbers[1]));
+                calArray.Add(Convert.ToDouble(bothNumbers[1], CultureInfo.InvariantCulture));
             } while (sr.EndOfStream == false);
         }
 
@@ -359,7 +360,7 @@ namespace Agilent.Etms.DutDrivers.SS
 		public static double getMaxFreq(TBirdDutDriver dut) 
 		{
 			dut.WriteDevice("FREQ:CENT? MAX");
-			return Convert.ToDouble(dut.ReadDevice());
+			return Convert.ToDouble(dut.ReadDevice(), CultureInfo.InvariantCulture);
 		}
 
 
@@ -839,11 +840,11 @@ namespace Agilent.Etms.DutDrivers.SS
 			{
 				if (postAdjustI < 0)
 				{
-					postAdjustI += maskToInt;
+					postAdjustI += maskToInt + 1;
 				}    
 				if (postAdjustQ < 0)
 				{
-					postAdjustQ += maskToInt;
+					postAdjustQ += maskToInt + 1;
 				}
 				postAdjustI = MiscUtils.clip(postAdjustI, 0, maskToInt);
 				postAdjustQ = MiscUtils.clip(postAdjustQ, 0, maskToInt);

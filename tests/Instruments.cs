@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Etms.DutDrivers.SS;
 using Simulation;
@@ -25,6 +26,23 @@ namespace Tests
                 case "E8267D": return new PsgDutDriver(simulator);
                 case "N5182B": return new MxgDutDriver(simulator);
                 default: return new TBirdDutDriver(simulator);
+            }
+        }
+
+        /// <summary>
+        /// Runs the action on a host whose culture writes decimals with a comma.
+        /// </summary>
+        public static void InCommaDecimalCulture(Action action)
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Agilent.Etms.Drivers;
+using Agilent.Etms.Drivers.Interfaces;
 using Agilent.Etms.DutDrivers.SS;
 using Simulation;
 using Xunit;
@@ -73,6 +74,8 @@ namespace Tests
             Assert.True(Received(simulator, "pow:alc:sear once"));
             Assert.False(dut.IsUnleveled);
             Assert.False(dut.IsUnlocked);
+            dut.WriteDevice(":STAT:QUES:POW:COND 3");
+            Assert.True(dut.IsUnleveled);
             Assert.Equal(maxSettablePower_dBm, dut.AmplitudeMaxSettablePower_dBm());
         }
 
@@ -93,6 +96,7 @@ namespace Tests
             Assert.Equal(mid_dBm, dut.Vernier_dBm("Mid", new Dictionary<string, string>(), 1500), 9);
             Assert.Equal(attenTrip_dBm, dut.AttenTripPoint_dBm, 9);
             Assert.Equal(maxSpec_dBm, dut.AmplitudeMaxSpecPower_dBm(1500));
+            InCommaDecimalCulture(() => Assert.Equal(2.5, dut.Vernier_dBm("2.5")));
         }
 
         [Fact]
@@ -101,10 +105,11 @@ namespace Tests
             SimulatedSignalGenerator simulator;
             EsgCompatibleDutBase dut = Driver("E4438C", out simulator);
 
-            dut.SwitchParams(1000, 2000, -10, 0);
+            InCommaDecimalCulture(() => dut.SwitchParams(1000, 2000, -10.5, 0));
             Assert.Equal("1000000000,2000000000", dut.QueryDevice("LIST:FREQ?"));
+            Assert.Equal("-10.5,0", dut.QueryDevice("LIST:POW?"));
             Assert.False(dut.ModulationState);
-            dut.ListSweepConfigure(new List<double> { 1e9, 2e9, 3e9 }, new List<double> { -10, -5, 0 }, new List<double> { 0.01, 0.02, 0.03 }, true);
+            InCommaDecimalCulture(() => dut.ListSweepConfigure(new List<double> { 1e9, 2e9, 3e9 }, new List<double> { -10, -5.5, 0 }, new List<double> { 0.01, 0.02, 0.03 }, true));
             dut.ListSweepState(true);
             dut.ListConfigureTriggerIn(true, EsgCompatibleDutBase.ListTriggerInType.Bus, EsgCompatibleDutBase.ListTriggerInType.External);
             dut.ListConfigureTriggerOut(EsgCompatibleDutBase.ListTriggerOutType.SweepTrigger, EsgCompatibleDutBase.ListTriggerOutType.SourceSettled);
@@ -114,7 +119,7 @@ namespace Tests
             dut.TriggerBus();
 
             Assert.Equal("1000000000,2000000000,3000000000", dut.QueryDevice("LIST:FREQ?"));
-            Assert.Equal("-10,-5,0", dut.QueryDevice("LIST:POW?"));
+            Assert.Equal("-10,-5.5,0", dut.QueryDevice("LIST:POW?"));
             Assert.Equal("0.01,0.02,0.03", dut.QueryDevice("LIST:DWEL?"));
             Assert.Equal("LIST", dut.QueryDevice("FREQ:MODE?"));
             Assert.Equal("LIST", dut.QueryDevice("POW:MODE?"));
@@ -138,13 +143,13 @@ namespace Tests
             EsgCompatibleDutBase dut = Driver("N5182B", out simulator);
 
             dut.MultitoneState = true;
-            dut.MultitoneCreateTable(1.5, new List<double> { 0, -3 }, new List<double> { 0, 90 }, new List<bool> { true, false });
+            InCommaDecimalCulture(() => dut.MultitoneCreateTable(1.5, new List<double> { 0, -3.5 }, new List<double> { 0, 90 }, new List<bool> { true, false }));
             dut.MultitoneFrequencyOffset(5);
 
             Assert.True(dut.MultitoneState);
             Assert.Equal("1500000,2,FIXED,1", dut.QueryDevice("RAD:MTON:ARB:SET:TABL?"));
             Assert.True(Received(simulator, "RAD:MTON:ARB:SET:TABL:ROW 1,0,0,1"));
-            Assert.True(Received(simulator, "RAD:MTON:ARB:SET:TABL:ROW 2,-3,90,0"));
+            Assert.True(Received(simulator, "RAD:MTON:ARB:SET:TABL:ROW 2,-3.5,90,0"));
             Assert.Equal("5000000", dut.QueryDevice("RAD:MTON:ARB:BAS:FREQ:OFFS?"));
         }
 
@@ -292,6 +297,13 @@ namespace Tests
             {
                 Assert.Equal(2047, dut.LatchRead("IQM: CAL_I_DAC"));
             }
+            if (dut is EsgDutDriver || dut is PsgDutDriver)
+            {
+                IDirectIO stalled = new BackupNeverCompletes(Simulator(model));
+                EsgCompatibleDutBase stalledDut = dut is EsgDutDriver ? new EsgDutDriver(stalled) : new PsgDutDriver(stalled);
+                Assert.Throws<Exception>(() => stalledDut.IQCalFactory());
+                Assert.Equal("MSUS_FALSE", stalledDut.QueryDevice("DIAGnostic:FILEsystem:UNLock?"));
+            }
         }
 
         [Theory]
@@ -371,16 +383,20 @@ namespace Tests
             Assert.Equal(new List<double> { -5, -5.5, -6, -6.5 }, dut.CalArrayRead(vmin));
 
             dut.CalArrayBackup();
-            dut.CalArrayWriteElement(vmin, 0, -4.5);
+            InCommaDecimalCulture(() => dut.CalArrayWriteElement(vmin, 0, -4.5));
             Assert.Equal(-4.5, dut.CalArrayReadElement(vmin, 0));
+            Assert.Equal(-4.5, dut.CalArrayRead(vmin)[0]);
             dut.CalArrayWrite(vmin, new List<double> { -1, -2, -3, -4 });
             Assert.Equal(new List<double> { -1, -2, -3, -4 }, dut.CalArrayRead(vmin));
             dut.CalArrayRestore(vmin);
             Assert.Equal(-5, dut.CalArrayReadElement(vmin, 0));
+            Assert.Equal(-5, dut.CalArrayRead(vmin)[0]);
             dut.CalArrayWrite(vmin, new List<double> { -1, -2, -3, -4 });
             dut.CalArrayBackup(vmin);
+            Assert.Equal(4, dut.CalArrayRead(vmin).Count);
             dut.CalArrayResize(vmin, 6);
             Assert.Equal(6, dut.CalArrayGetSize(vmin));
+            Assert.Equal(6, dut.CalArrayRead(vmin).Count);
             dut.CalArrayRestore();
             Assert.Equal(new List<double> { -1, -2, -3, -4 }, dut.CalArrayRead(vmin));
 
@@ -411,7 +427,7 @@ namespace Tests
             Dictionary<string, string> esgState = new Dictionary<string, string> { { "AlcState", "Off" }, { "DmSourceState", "Ext" }, { "SynthesisMode", "Synthesis2" } };
             Dictionary<string, string> psgState = new Dictionary<string, string> { { "LpfState", "True" }, { "AlcState", "False" }, { "WblbState", "False" } };
             Dictionary<string, string> mxgState = new Dictionary<string, string> { { "ChannelCorr", "On" }, { "Alc", "Off" }, { "CorrOpt", "EXT" }, { "DMSouceState", "Int" } };
-            Dictionary<string, string> tbirdState = new Dictionary<string, string> { { "FreqMode", "CleanUp" }, { "FreqBand", "2" }, { "HardwareConfig", "3" }, { "TemperatureCompState", "true" }, { "ReferenceBandWidth", "MIN" } };
+            Dictionary<string, string> tbirdState = new Dictionary<string, string> { { "FreqMode", "CleanUp" }, { "FreqBand", "2" }, { "HardwareConfig", "3" }, { "TemperatureCompState", "true" }, { "ReferenceBandWidth", "MIN" }, { "CleanUpLoopBandWidth", "True" } };
 
             esg.ApplyDutState(esgState);
             psg.ApplyDutState(psgState);
@@ -474,6 +490,9 @@ namespace Tests
 
             Assert.Equal(-1.25, psg.AbusRead("ALC: DET_ABUS", 10, 2, 0));
             Assert.True(Received(simulator, "diag:bloc:abus:aver? 10,2,1"));
+            psg.WriteDevice("*OPT HY2");
+            psg.SnrState = true;
+            Assert.True(psg.SnrState);
         }
 
         [Fact]
@@ -649,6 +668,7 @@ namespace Tests
             Assert.Equal("0", tbird.QueryDevice(tbird.firmwareTrigHeader + "AUTO?"));
             Assert.Equal("EXT", tbird.QueryDevice(tbird.firmwareTrigHeader + "SOUR?"));
             Assert.Equal("TRIG1", tbird.QueryDevice(tbird.firmwareTrigHeader + "EXT:SOUR?"));
+            Assert.Equal("POS", tbird.QueryDevice(tbird.firmwareTrigHeader + "SLOP?"));
             tbird.OpenFirmwareTrigger();
             Assert.Equal("1", tbird.QueryDevice(tbird.firmwareTrigHeader + "AUTO?"));
         }
@@ -710,14 +730,14 @@ namespace Tests
             Assert.Equal("1", tbird.QueryDevice("DIAG:POW:ALC:SEAR:BIAS?"));
 
             TBirdUtilities.IqCirclePoint(tbird, 3, 0, 0.5);
-            Assert.Equal(65535 - 11585, tbird.LatchRead("BB: ARB_I_DATA"));
+            Assert.Equal(65536 - 11585, tbird.LatchRead("BB: ARB_I_DATA"));
             Assert.Equal(11585, tbird.LatchRead("BB: ARB_Q_DATA"));
-            // each reading is the I data latch: +I is 32767, -I is 65535 - 32767, the 45 degree points have no -I or +I
-            Assert.Equal(0 + 0 - (32767 + 32768), TBirdUtilities.IqGainImbDeltaMeas(tbird, readings, -1e6, 1e6, 1.0));
-            Assert.Equal(23170 + 42365 - (42365 + 23170), TBirdUtilities.IqQuadImbDeltaMeas(tbird, readings, -1e6, 1e6, 1.0));
-            Assert.Equal(32767 - 32768, TBirdUtilities.iqIOffsetDeltaMeas(tbird, readings, -1e6, 1e6, 1.0, false));
+            // each reading is the I data latch: +I is 32767, -I is 65536 - 32767, the 45 degree points have no -I or +I
+            Assert.Equal(0 + 0 - (32767 + 32769), TBirdUtilities.IqGainImbDeltaMeas(tbird, readings, -1e6, 1e6, 1.0));
+            Assert.Equal(23170 + 42366 - (42366 + 23170), TBirdUtilities.IqQuadImbDeltaMeas(tbird, readings, -1e6, 1e6, 1.0));
+            Assert.Equal(32767 - 32769, TBirdUtilities.iqIOffsetDeltaMeas(tbird, readings, -1e6, 1e6, 1.0, false));
             Assert.Equal(0 + 0, TBirdUtilities.iqQOffsetDeltaMeas(tbird, readings, -1e6, 1e6, 1.0, true));
-            Assert.Equal(65535 - 32767, tbird.LatchRead("BB: ARB_Q_DATA"));
+            Assert.Equal(65536 - 32767, tbird.LatchRead("BB: ARB_Q_DATA"));
             Assert.Equal(1, tbird.LatchRead("RF: ALC_INT_GATE_HOLD_L"));
 
             DacSetting setting = new DacSetting { Value = 10 };
@@ -737,10 +757,11 @@ namespace Tests
             TBirdDutDriver tbird = (TBirdDutDriver)Driver("N5193A", out simulator);
             string csv = Path.GetTempFileName();
             File.WriteAllText(csv, "0,1.5\n1,-2.25\n2,3e3\n");
-            List<double> values;
+            List<double> values = null;
 
-            TBirdUtilities.DownloadDefaultArray(tbird, csv, out values);
+            InCommaDecimalCulture(() => TBirdUtilities.DownloadDefaultArray(tbird, csv, out values));
             Assert.Equal(new List<double> { 1.5, -2.25, 3000 }, values);
+            File.Open(csv, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             TBirdUtilities.WriteCalArrayToFile(tbird, csv, values);
             Assert.Equal(new[] { "1.5", "-2.25", "3000" }, File.ReadAllLines(csv));
             File.Delete(csv);
@@ -757,6 +778,43 @@ namespace Tests
             Assert.Equal(new double[] { 5, 5, 0 }, array);
             Assert.True(TBirdUtilities.checkLimits(10, 0, 10));
             Assert.False(TBirdUtilities.checkLimits(10.5, 0, 10));
+        }
+
+        /// <summary>
+        /// A signal generator whose file system backup never completes: *OPC? answers 0 once the backup is sent.
+        /// </summary>
+        private class BackupNeverCompletes : IDirectIO
+        {
+            private readonly SimulatedSignalGenerator mSimulator;
+            private readonly Queue<byte> mReply = new Queue<byte>();
+            private bool mBackingUp;
+
+            public BackupNeverCompletes(SimulatedSignalGenerator simulator)
+            {
+                mSimulator = simulator;
+            }
+
+            public void WriteDevice(string command)
+            {
+                if (mBackingUp && command == "*OPC?")
+                {
+                    mReply.Enqueue((byte)'0');
+                    mReply.Enqueue((byte)'\n');
+                    return;
+                }
+                mBackingUp |= command == "DIAGnostic:FILEsystem:BACK";
+                mSimulator.WriteDevice(command);
+            }
+
+            public void WriteBytes(byte[] data, int offset, int count)
+            {
+                mSimulator.WriteBytes(data, offset, count);
+            }
+
+            public byte[] ReadBytes(int count)
+            {
+                return mReply.Count > 0 ? new[] { mReply.Dequeue() } : mSimulator.ReadBytes(count);
+            }
         }
 
         /// <summary>

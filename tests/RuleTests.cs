@@ -151,13 +151,13 @@ namespace Tests
             SimulatedSignalGenerator simulator;
             EsgCompatibleDutBase tbird = Driver("N5193A", out simulator);
 
-            tbird.ListSweepConfigure(new List<double> { 1e9, 2e9 }, new List<double> { -10, -5 }, null, false);
+            InCommaDecimalCulture(() => tbird.ListSweepConfigure(new List<double> { 1e9, 2e9 }, new List<double> { -10, -5.5 }, null, false));
             tbird.ListSweepState(true);
             tbird.ListConfigureTriggerIn(false, "POIN", "LIST1");
             tbird.ListConfigureTriggerOut("END_SWE", null);
 
             Assert.Equal("1000000000,2000000000", tbird.QueryDevice("LIST:FREQ?"));
-            Assert.Equal("-10,-5", tbird.QueryDevice("LIST:POW?"));
+            Assert.Equal("-10,-5.5", tbird.QueryDevice("LIST:POW?"));
             Assert.Equal("1", tbird.QueryDevice(":LIST:STAT?"));
             Assert.Equal("TRIGger1", tbird.QueryDevice(":LIST:LIST:TRIG:ADV:POIN:SOUR?"));
             Assert.Equal("NEGative", tbird.QueryDevice(":ROUT:TRIG:INP:SLOP?"));
